@@ -1,0 +1,14 @@
+using System.Xml.Serialization;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace KSPAssets.KSPedia
+{
+    /// <summary>
+    /// Holds a link target string; nothing here reads it.
+    /// </summary>
+    public class DatabaseLink : MonoBehaviour
+    {
+        public string linkUrl = "";
+    }
+}

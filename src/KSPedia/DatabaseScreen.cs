@@ -1,0 +1,17 @@
+using System.Xml.Serialization;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace KSPAssets.KSPedia
+{
+    /// <summary>
+    /// Scene marker for a screen; its values are copied into Screen by the database constructor.
+    /// </summary>
+    public class DatabaseScreen : MonoBehaviour
+    {
+        public string screenName { get; set; }
+        public string title { get; set; }
+        public string bundleName { get; set; }
+        public string assetPath { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Xml.Serialization;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace KSPAssets.KSPedia
+{
+    /// <summary>
+    /// Tooltip string collected into Screen.tooltips by its hierarchy path.
+    /// </summary>
+    public class DatabaseTooltip : MonoBehaviour
+    {
+        public string text = "";
+    }
+}
