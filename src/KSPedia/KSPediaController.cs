@@ -197,7 +197,9 @@ namespace KSPAssets.KSPedia
             {
                 Debug.LogError("KSPediaController: Cannot find asset definition with path '" + dbScreen.assetPath + "' for screen '" + dbScreen.name);
                 // Every exit path must clear the routine handle, otherwise ShowScreen would refuse
-                // all later requests.
+                // all later requests. This one waits a frame first, since ShowScreen stores the
+                // handle only once the routine has reached its first yield.
+                yield return null;
                 loadScreenRoutine = null;
                 yield break;
             }
