@@ -1,7 +1,6 @@
 // Stand-in for the engine's UnityEngine.Object (the engine can't be had here). It keeps the
 // engine's null rule: a destroyed object compares equal to null with == and !=. Destroy acts at
 // once here, as DestroyImmediate does.
-using System.Collections.Generic;
 
 namespace UnityEngine
 {

@@ -73,10 +73,10 @@ Panel/Next KSPAssets.KSPedia.DatabaseLinkButton linkUrl=Thrust";
         {
             using (var game = new GameFolder())
             {
-                var controller = Show(Start(game), "Engines");
+                var shown = Shown(Show(Start(game), "Engines"));
 
-                Assert.Equal("Rocket engines", Shown(controller)["engines/Panel/Title"]);
-                Assert.Equal("Fuel in, thrust out", Shown(controller)["engines/Panel/Body"]);
+                Assert.Equal("Rocket engines", shown["engines/Panel/Title"]);
+                Assert.Equal("Fuel in, thrust out", shown["engines/Panel/Body"]);
             }
         }
 
