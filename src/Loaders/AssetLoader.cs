@@ -575,35 +575,40 @@ namespace KSPAssets.Loaders
                         }
                     }
 
-                    // Load the actual asset
-                    using (var www = new WWW("file://" + bundleDef.path))
+                    // Load the actual asset, from its bundle when this queue run has loaded it
+                    // already: a loaded bundle can't be opened again.
+                    AssetBundle assetBundle = this.loadedBundles.FirstOrDefault(b => b.name == bundleDef.urlName);
+                    if (assetBundle == null)
                     {
-                        yield return www;
-
-                        if (!string.IsNullOrEmpty(www.error))
+                        using (var www = new WWW("file://" + bundleDef.path))
                         {
-                            Debug.LogError("AssetLoader - WWW error: " + www.error);
-                            continue;
+                            yield return www;
+
+                            if (!string.IsNullOrEmpty(www.error))
+                            {
+                                Debug.LogError("AssetLoader - WWW error: " + www.error);
+                                continue;
+                            }
+
+                            assetBundle = www.assetBundle;
+                            if (assetBundle == null)
+                            {
+                                Debug.LogError("AssetLoader: Bundle is null");
+                                continue;
+                            }
+
+                            // Bundles stay loaded until the whole queue is empty, so dependencies
+                            // shared between requests are loaded only once.
+                            this.loadedBundles.Add(assetBundle);
                         }
-
-                        AssetBundle bundle = www.assetBundle;
-                        if (bundle == null)
-                        {
-                            Debug.LogError("AssetLoader: Bundle is null");
-                            continue;
-                        }
-
-                        // Bundles stay loaded until the whole queue is empty, so dependencies
-                        // shared between requests are loaded only once.
-                        this.loadedBundles.Add(bundle);
-
-                        AssetBundleRequest dbRequest = bundle.LoadAssetAsync(asset.path);
-                        yield return dbRequest;
-
-                        // Results line up by index with definitions; a failed load leaves null in
-                        // that slot.
-                        loader.objects[i] = dbRequest.asset;
                     }
+
+                    AssetBundleRequest dbRequest = assetBundle.LoadAssetAsync(asset.path);
+                    yield return dbRequest;
+
+                    // Results line up by index with definitions; a failed load leaves null in
+                    // that slot.
+                    loader.objects[i] = dbRequest.asset;
                 }
 
                 if (loader.onFinished != null)

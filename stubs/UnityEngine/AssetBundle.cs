@@ -69,16 +69,27 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Named by its file's name without the extension.
+    /// Named by its file's name without the extension. As in the engine, a file can't be opened
+    /// as a bundle again until the bundle opened from it is unloaded.
     /// </summary>
     public sealed class AssetBundle : Object
     {
+        static readonly HashSet<string> openFiles = new HashSet<string>();
+
+        string file;
         readonly Dictionary<string, byte[]> entries = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
 
         internal static AssetBundle Open(string path, byte[] bytes)
         {
-            var bundle = new AssetBundle { name = Path.GetFileNameWithoutExtension(path) };
+            string file = Path.GetFullPath(path);
+            if (openFiles.Contains(file))
+            {
+                Debug.LogError("The bundle '" + path + "' can't be loaded because it is already loaded");
+                return null;
+            }
+
+            var bundle = new AssetBundle { name = Path.GetFileNameWithoutExtension(path), file = file };
             try
             {
                 using (var archive = new ZipArchive(new MemoryStream(bytes), ZipArchiveMode.Read))
@@ -99,6 +110,7 @@ namespace UnityEngine
                 return null;
             }
 
+            openFiles.Add(file);
             return bundle;
         }
 
@@ -133,6 +145,7 @@ namespace UnityEngine
                 }
             }
 
+            openFiles.Remove(this.file);
             DestroyImmediate(this);
         }
 

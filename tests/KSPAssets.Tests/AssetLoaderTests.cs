@@ -132,7 +132,7 @@ namespace KSPAssets.Tests
                 Assert.Equal("notes text", ((TextAsset)done[0].objects[0]).text);
                 Assert.Equal("Hello", ((GameObject)done[0].objects[1]).GetComponentsInChildren<UnityEngine.UI.Text>(true).Single().text);
                 Assert.Equal("base text", ((TextAsset)done[1].objects[0]).text);
-                Assert.Equal(new[] { "core", "extra", "extra" }, bundlesWhileLoading.Select(b => b.name));
+                Assert.Equal(new[] { "core", "extra" }, bundlesWhileLoading.Select(b => b.name));
                 Assert.All(bundlesWhileLoading, b => Assert.True(b == null));
                 Assert.Empty(AssetLoader.LoadedBundles);
             }
