@@ -1106,8 +1106,8 @@ namespace KSPAssets.KSPedia
                 var root = GetRootCategory(cat);
                 int subIndex = root.subcategories.IndexOf(cat);
                 // The first subcategory steps back to its root's title screen when the root has
-                // one.
-                if(subIndex == 0 && !string.IsNullOrEmpty(root.titleScreen))
+                // one and no listed screens; else the loop below reaches the root.
+                if(subIndex == 0 && root.screens.Count == 0 && !string.IsNullOrEmpty(root.titleScreen))
                 {
                     return GetScreen(root.titleScreen);
                 }
@@ -1115,7 +1115,10 @@ namespace KSPAssets.KSPedia
 
             while((cat = GetCategoryPrevious(cat)) != null)
             {
-                var sc = GetScreenLast(cat);
+                // A root with subcategories is reached only from its first one, so only its own
+                // screens come before: the last listed one, else its title.
+                var sc = cat.subcategories.Count == 0 ? GetScreenLast(cat) :
+                    cat.screens.Count > 0 ? GetScreen(cat.screens[cat.screens.Count-1]) : GetScreen(cat.titleScreen);
                 if(sc != null)
                 {
                     return sc;

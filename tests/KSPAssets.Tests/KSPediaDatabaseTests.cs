@@ -221,8 +221,7 @@ namespace KSPAssets.Tests
             Assert.Equal("Isp", db.GetScreenPrevious(db.GetScreen("Moons")).name);
             Assert.Equal("Thrust", db.GetScreenPrevious(db.GetScreen("Isp")).name);
             Assert.Equal("EnginesTitle", db.GetScreenPrevious(db.GetScreen("Thrust")).name);
-            // The first subcategory's title steps back to its root's title screen.
-            Assert.Equal("Rockets", db.GetScreenPrevious(db.GetScreen("EnginesTitle")).name);
+            Assert.Equal("Fuel", db.GetScreenPrevious(db.GetScreen("EnginesTitle")).name);
             Assert.Equal("Rockets", db.GetScreenPrevious(db.GetScreen("Fuel")).name);
             Assert.Null(db.GetScreenPrevious(db.GetScreen("Rockets")));
 
@@ -232,6 +231,14 @@ namespace KSPAssets.Tests
             Assert.Equal(("Rockets", "Isp"), (db.GetScreenFirst(rockets).name, db.GetScreenLast(rockets).name));
             Assert.Equal(new object[] { engines, planets, null }, new object[] { db.GetCategoryNext(rockets), db.GetCategoryNext(engines), db.GetCategoryNext(planets) });
             Assert.Equal(new object[] { engines, rockets, null }, new object[] { db.GetCategoryPrevious(planets), db.GetCategoryPrevious(engines), db.GetCategoryPrevious(rockets) });
+
+            // A root without screens of its own, whose later subcategory has screens.
+            db.screens.AddRange(new[] { new KSPediaDatabase.Screen { name = "Hab" }, new KSPediaDatabase.Screen { name = "Port" } });
+            db.AddCategory("Stations", "Modules");
+            db.GetCategory("Stations", "Modules").screens.Add("Hab");
+            db.AddCategory("Stations", "Docking").screens.Add("Port");
+            Assert.Equal("Hab", db.GetScreenNext(db.GetScreen("Moons")).name);
+            Assert.Equal("Moons", db.GetScreenPrevious(db.GetScreen("Hab")).name);
         }
 
         [Fact]
