@@ -9,9 +9,9 @@ namespace KSPAssets.KSPedia
     /// </summary>
     public class DatabaseScreen : MonoBehaviour
     {
-        public string screenName { get; set; }
-        public string title { get; set; }
-        public string bundleName { get; set; }
-        public string assetPath { get; set; }
+        public string screenName;
+        public string title;
+        public string bundleName;
+        public string assetPath;
     }
 }

@@ -73,6 +73,24 @@ namespace KSPAssets.Tests
         }
 
         [Fact]
+        public void AddScreen_TakesTheMarkerValuesThatAPrefabSets()
+        {
+            using (var game = new GameFolder())
+            {
+                game.Bundle("Squad/help.ksp", null, ("assets/help/engines.prefab", "Screen KSPAssets.KSPedia.DatabaseScreen screenName=Engines"));
+                using (var www = new WWW("file://" + game.PathOf("Squad/help.ksp")))
+                {
+                    var prefab = (GameObject)www.assetBundle.LoadAssetAsync("assets/help/engines.prefab").asset;
+                    var db = new KSPediaDatabase();
+                    db.AddScreen(prefab.GetComponentsInChildren<DatabaseScreen>(true).Single());
+                    www.assetBundle.Unload(true);
+
+                    Assert.Equal("Engines", Assert.Single(db.screens).name);
+                }
+            }
+        }
+
+        [Fact]
         public void Categories_AreAddedOnce_FoundByNameScreenAndIndex_AndScreensMoveBetweenThem()
         {
             var db = Sample();
