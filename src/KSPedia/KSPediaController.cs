@@ -72,13 +72,14 @@ namespace KSPAssets.KSPedia
 
 
         /// <summary>
-        /// A rejected duplicate also reaches here and clears Instance, even though another
-        /// controller registered it.
+        /// A rejected duplicate also reaches here, and leaves Instance to the controller that
+        /// registered it.
         /// </summary>
         private void OnDestroy()
         {
             HideScreen();
-            KSPediaController.Instance = null;
+            if (KSPediaController.Instance == this)
+                KSPediaController.Instance = null;
         }
 
 
