@@ -107,7 +107,7 @@ namespace KSPAssets.Loaders
             var assetFiles = assetDir.GetFiles("*." + this.assetExtension, SearchOption.AllDirectories);
             for (int i = 0; i < assetFiles.Length; ++i)
             {
-                bool shouldAppend = false;
+                bool alreadyAdded = false;
                 string path = assetFiles[i].FullName;
                 if (this.assetBlacklist.Contains(Path.GetFileName(path)))
                 {
@@ -115,17 +115,16 @@ namespace KSPAssets.Loaders
                 }
 
                 // A file already taken from the core folder is skipped, so it is not added twice.
-                // Despite its name, shouldAppend being true means the file is skipped.
                 for (int j = 0; j < coreFiles.Length; ++j)
                 {
                     if (coreFiles[j].FullName == path)
                     {
-                        shouldAppend = true;
+                        alreadyAdded = true;
                         break;
                     }
                 }
 
-                if (!shouldAppend)
+                if (!alreadyAdded)
                 {
                     files.Add(assetFiles[i]);
                 }
