@@ -194,7 +194,6 @@ namespace KSPAssets.Loaders
                     bundleDefinition.name = assetFile.Name;
                     bundleDefinition.path = assetFile.FullName;
                 }
-                bundleDefinition = null;
             }
             
 
@@ -290,7 +289,7 @@ namespace KSPAssets.Loaders
                 BundleDefinition bd = bundleDefinitions[i];
                 for (int j = 0; j < bd.assets.Count; ++j)
                 {
-                    assetDefinitions.Add(bundleDefinitions[i].assets[j]);
+                    assetDefinitions.Add(bd.assets[j]);
                 }
             }
         }
