@@ -223,9 +223,7 @@ namespace KSPAssets.KSPedia
             using(FileStream reader = File.OpenRead(path))
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(KSPediaDatabase));
-                var patch = serializer.Deserialize(reader) as KSPediaDatabase;
-
-                return patch;
+                return serializer.Deserialize(reader) as KSPediaDatabase;
             }
         }
 
@@ -234,9 +232,7 @@ namespace KSPAssets.KSPedia
             using(MemoryStream memStream = GenerateStreamFromString(text))
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(KSPediaDatabase));
-                var patch = serializer.Deserialize(memStream) as KSPediaDatabase;
-
-                return patch;
+                return serializer.Deserialize(memStream) as KSPediaDatabase;
             }
         }
 
@@ -303,13 +299,13 @@ namespace KSPAssets.KSPedia
 
         public int GetScreenIndex(string name)
         {
-            var i = GetScreen(name);
-            if(i == null)
+            var screen = GetScreen(name);
+            if(screen == null)
             {
                 return -1;
             }
 
-            return screens.IndexOf(i);
+            return screens.IndexOf(screen);
         }
 
         /// <summary>
@@ -482,11 +478,11 @@ namespace KSPAssets.KSPedia
         /// </summary>
         public Screen GetScreenUp(Screen screen)
         {
-            string p = screen.name;
+            string screenName = screen.name;
             var scat = GetCategory(screen);
 
             // A root category's title screen has no parent and falls through to null.
-            if(scat.titleScreen == p)
+            if(scat.titleScreen == screenName)
             {
                 if(!IsRootCategory(scat))
                 {
@@ -1051,9 +1047,9 @@ namespace KSPAssets.KSPedia
         /// </summary>
         public Screen GetScreenNext(Screen screen)
         {
-            string p = screen.name;
+            string screenName = screen.name;
             var cat = GetCategory(screen);
-            if(cat.titleScreen == p)
+            if(cat.titleScreen == screenName)
             {
                 if(cat.screens.Count > 0)
                 {
@@ -1064,7 +1060,7 @@ namespace KSPAssets.KSPedia
             {
                 // For a screen not in the list, IndexOf is -1, which reads as before the first
                 // entry.
-                int index = cat.screens.IndexOf(p);
+                int index = cat.screens.IndexOf(screenName);
                 if(index < cat.screens.Count-1)
                 {
                     return GetScreen(cat.screens[index+1]);
@@ -1089,9 +1085,9 @@ namespace KSPAssets.KSPedia
         /// </summary>
         public Screen GetScreenPrevious(Screen screen)
         {
-            string p = screen.name;
+            string screenName = screen.name;
             var cat = GetCategory(screen);
-            int index = cat.screens.IndexOf(p);
+            int index = cat.screens.IndexOf(screenName);
             if(index > 0)
             {
                 return GetScreen(cat.screens[index-1]);
