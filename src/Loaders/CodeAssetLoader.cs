@@ -16,7 +16,7 @@ namespace KSPAssets.Loaders
 
         private bool ready = false;
 
-        List<System.Reflection.Assembly> assemblies = new List<Assembly>();
+        List<Assembly> assemblies = new List<Assembly>();
         AssetLoader.Loader loader;
 
         private void Awake()
