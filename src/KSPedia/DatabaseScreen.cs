@@ -1,6 +1,4 @@
-using System.Xml.Serialization;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace KSPAssets.KSPedia
 {
