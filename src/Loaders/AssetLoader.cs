@@ -163,10 +163,10 @@ namespace KSPAssets.Loaders
                         // successfully is used; the rest are ignored.
                         if (assetName.EndsWith(this.assetDefinitionSuffix))
                         {
-                            AssetBundleRequest dbRequest = bundle.LoadAssetAsync<TextAsset>(assetName);
-                            yield return dbRequest;
+                            AssetBundleRequest definitionRequest = bundle.LoadAssetAsync<TextAsset>(assetName);
+                            yield return definitionRequest;
 
-                            var definition = BundleDefinition.CreateFromText((dbRequest.asset as TextAsset).text);
+                            var definition = BundleDefinition.CreateFromText((definitionRequest.asset as TextAsset).text);
 
                             if (definition != null)
                             {
@@ -601,12 +601,12 @@ namespace KSPAssets.Loaders
                         }
                     }
 
-                    AssetBundleRequest dbRequest = assetBundle.LoadAssetAsync(asset.path);
-                    yield return dbRequest;
+                    AssetBundleRequest assetRequest = assetBundle.LoadAssetAsync(asset.path);
+                    yield return assetRequest;
 
                     // Results line up by index with definitions; a failed load leaves null in
                     // that slot.
-                    loader.objects[i] = dbRequest.asset;
+                    loader.objects[i] = assetRequest.asset;
                 }
 
                 if (loader.onFinished != null)
